@@ -76,7 +76,7 @@ namespace GatedLootUnidentified.Example
     {
         public static void Main()
         {
-            var panel = World.Create();
+            World.Create();
             World.Load();
             var inventory = InventoryManagement.Instance;
 
@@ -87,7 +87,7 @@ namespace GatedLootUnidentified.Example
             Console.WriteLine($"  Boss dead: the same drop rolls {LootRoller.SelectDropType(drop, false, false)}");
 
             Console.WriteLine("\nJ3: identifying a Swamp item while its boss lives");
-            panel = World.Create();
+            World.Create();
             var selection = new List<Tuple<ItemDrop.ItemData, int>> { Tuple.Create(inventory.GiveItem("UnidentifiedSwamp", 1), 1) };
             var rolled = EnchantingUIController.LootRollSelectedItems(selection);
             Console.WriteLine($"  Without Iron: {(rolled == null ? "refused" : "identified")}: \"{Player.m_localPlayer.LastMessage}\"");
@@ -97,7 +97,7 @@ namespace GatedLootUnidentified.Example
             Console.WriteLine($"  Inventory after:  {World.Inventory()}");
 
             Console.WriteLine("\nJ4/J5: the identify panel with a Swamp item selected");
-            panel = World.Create();
+            var panel = World.Create();
             inventory.GiveItem("Coins", 50);
             var swampItem = new InventoryItemListElement { Item = inventory.GiveItem("UnidentifiedSwamp", 1) };
             panel.AvailableItems.Select(swampItem, 1);
