@@ -226,7 +226,7 @@ namespace EpicLoot.CraftingV2
             var tier = GatedItemTypeHelper.GetCurrentOrLowerBiomeByDefeatedBossSettings(
                 EnchantHelper.GetBiomeFromUnidentifiedItem(unidentified), EpicLoot.GetGatedItemTypeMode());
             return GatedItemTypeHelper.ItemBiomes
-                .Where(kv => kv.Value == tier && EpicLoot.IsAllowedMagicItemType(ObjectDB.instance.CreateItem(kv.Key, 1)))
+                .Where(kv => kv.Value == tier && EpicLoot.IsAllowedMagicItemType(ObjectDB.instance.GetItemPrefab(kv.Key).GetComponent<ItemDrop>().m_itemData))
                 .Select(kv => kv.Key).ToList();
         }
     }

@@ -15,7 +15,8 @@ namespace UnityEngine
             return !ReferenceEquals(obj, null);
         }
 
-        // Copies the game object with its components and children, click listeners included.
+        // Copies the game object with its components and children, the click listeners saved with
+        // a button included.
         public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace)
         {
             var copy = original.Copy();
