@@ -183,7 +183,8 @@ namespace GatedLootUnidentified.Tests
 
             Plugin.RequireTableLevel.Value = true;
             Refused("Sacrifice level 2 required to identify Swamp gear (table is level 0).");
-            Plugin.RequireTableLevel.Value = false;
+            // A table at the required level passes that lock, so the next reason shows.
+            EnchantingTableUI.instance.SourceTable.FeatureLevels[EnchantingFeature.Sacrifice] = 2;
             Plugin.UnlockCosts.Value = "BlackForest:Bronze:20";
             Refused("No unlock cost configured for Swamp gear.");
             Plugin.AllowPerItemPayment.Value = false;
@@ -191,7 +192,7 @@ namespace GatedLootUnidentified.Tests
         }
 
         [Fact]
-        public void Identify_Fee_SumsOverItemsAndStacks_AndIsNotTakenWhenNothingRolls()
+        public void Identify_Fee_SumsOverItemsAndStacks_IsNotTakenWhenNothingRolls_OrUnderTheCheat()
         {
             _inventory.GiveItem("Iron", 20);
             Assert.Empty(EnchantingUIController.LootRollSelectedItems(Swamp(0)));
@@ -199,6 +200,11 @@ namespace GatedLootUnidentified.Tests
 
             var items = Swamp(2).Concat(Swamp(1)).ToList();
             Assert.Equal(3, EnchantingUIController.LootRollSelectedItems(items).Count);
+            Assert.Equal(11, _inventory.CountItem("Iron"));
+
+            // Under the no-cost cheat a fee beyond the 11 Iron held is affordable, and none is taken.
+            Player.m_localPlayer.m_noPlacementCost = true;
+            Assert.Equal(4, EnchantingUIController.LootRollSelectedItems(Swamp(4)).Count);
             Assert.Equal(11, _inventory.CountItem("Iron"));
         }
 
