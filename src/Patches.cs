@@ -415,10 +415,12 @@ namespace GatedLootUnidentified
                     rows.AddRange(CostRows(fee));
                     __instance.CostList.SetItems(rows.Cast<IListElement>().ToList());
                     // The button is only narrowed here: it stays disabled if the stock UI already
-                    // disabled it, and it is disabled further when the fee cannot be paid.
-                    bool ok = __instance.MainButton.interactable && CanAfford(fee);
+                    // disabled it, and it is disabled further when another selected biome has no
+                    // configured cost (the prefix refuses those) or the fee cannot be paid.
+                    bool ok = __instance.MainButton.interactable && missing == null && CanAfford(fee);
                     __instance.MainButton.interactable = ok;
-                    Append(__instance, lockNote + $" Identify fee: {PerItemAmount(unlock)} {DisplayName(unlock.Item)} per item, or unlock {biomeName} permanently for {unlock.Amount} {DisplayName(unlock.Item)}.");
+                    Append(__instance, lockNote + $" Identify fee: {PerItemAmount(unlock)} {DisplayName(unlock.Item)} per item, or unlock {biomeName} permanently for {unlock.Amount} {DisplayName(unlock.Item)}."
+                        + (missing != null ? " No unlock cost configured for " + missing + " gear." : ""));
                 }
 
                 if (btn && unlocks.TryGetValue(biomeName, out var u))
