@@ -296,15 +296,15 @@ namespace GatedLootUnidentified
             try
             {
                 if (items == null || items.Count == 0) return true;
-                var perItem = items.Select(t => t.Item1).ToList();
+                var selectedItems = items.Select(t => t.Item1).ToList();
                 // The table-level check comes before any fee logic, so it blocks even biomes that
                 // are unlocked or payable.
-                if (TableLevelBlocked(perItem, out var reason)) return Refuse(reason, ref __result);
-                var anyLocked = PayableBiomes(perItem);
+                if (TableLevelBlocked(selectedItems, out var reason)) return Refuse(reason, ref __result);
+                var lockedBiomes = PayableBiomes(selectedItems);
                 // Returns true with no bypass set, so the roll goes ahead capped as normal.
-                if (anyLocked.Count == 0) return true;
+                if (lockedBiomes.Count == 0) return true;
                 if (!Plugin.AllowPerItemPayment.Value)
-                    return Refuse("Locked: defeat the " + BiomeName(anyLocked.First()) + " boss or unlock the tier at this table first.", ref __result);
+                    return Refuse("Locked: defeat the " + BiomeName(lockedBiomes.First()) + " boss or unlock the tier at this table first.", ref __result);
                 var cost = PerItemFee(items, out var missingBiome);
                 if (missingBiome != null) return Refuse("No unlock cost configured for " + missingBiome + " gear.", ref __result);
                 if (!CanAfford(cost))
@@ -314,7 +314,7 @@ namespace GatedLootUnidentified
                 // Set after every check has passed, so a refused identify never leaves a bypass
                 // behind. The postfix clears it again; the catch below clears it too, so a failure
                 // part-way cannot leave biomes uncapped for later rolls on this thread.
-                _bypassBiomes = anyLocked; // these biomes roll uncapped; others stay capped
+                _bypassBiomes = lockedBiomes; // these biomes roll uncapped; others stay capped
                 return true;
             }
             catch (Exception ex)
@@ -374,21 +374,21 @@ namespace GatedLootUnidentified
 
                 var items = __instance.AvailableItems.GetSelectedItems<IListElement>()
                     .Select(x => new Tuple<ItemDrop.ItemData, int>(x.Item1.GetItem(), x.Item2)).ToList();
-                var perItemForUi = items.Select(t => t.Item1).ToList();
-                if (TableLevelBlocked(perItemForUi, out var levelReason))
+                var selectedItems = items.Select(t => t.Item1).ToList();
+                if (TableLevelBlocked(selectedItems, out var levelReason))
                 {
                     __instance.MainButton.interactable = false;
                     Append(__instance, levelReason);
                     if (btn) btn.gameObject.SetActive(false);
                     return;
                 }
-                var anyLocked = PayableBiomes(perItemForUi);
-                if (anyLocked.Count == 0) { if (btn) btn.gameObject.SetActive(false); return; }
+                var lockedBiomes = PayableBiomes(selectedItems);
+                if (lockedBiomes.Count == 0) { if (btn) btn.gameObject.SetActive(false); return; }
 
                 var unlocks = Plugin.ParseUnlockCosts();
                 // When several biomes are locked, only the first found drives the note and the
                 // unlock button; the identify fee itself still covers all of them.
-                var biome = anyLocked.First();
+                var biome = lockedBiomes.First();
                 string biomeName = BiomeName(biome);
                 string lockNote = $"<color=#ff7a7a>{biomeName} boss not defeated.</color>";
 
@@ -402,10 +402,10 @@ namespace GatedLootUnidentified
                     // A real per-item fee: the popup's cost region shows the combined fee in native style.
                     var fee = PerItemFee(items, out var missing);
                     var selectedStyle = __instance.IdentifyStyle.options[__instance.IdentifyStyle.value].text;
-                    var category = EnchantingTableUI.instance.SourceTable.GetFeatureCurrentValue(EnchantingFeature.Sacrifice);
-                    // The category value is read as a percentage. For example, 20 gives a catch
+                    var sacrificeValue = EnchantingTableUI.instance.SourceTable.GetFeatureCurrentValue(EnchantingFeature.Sacrifice);
+                    // The feature value is read as a percentage. For example, 20 gives a catch
                     // rate of 0.8, while 0 or NaN gives 1.
-                    float catchRate = category.Item1 == 0 || float.IsNaN(category.Item1) ? 1 : 1f - category.Item1 / 100f;
+                    float catchRate = sacrificeValue.Item1 == 0 || float.IsNaN(sacrificeValue.Item1) ? 1 : 1f - sacrificeValue.Item1 / 100f;
                     // Rebuilds the stock identify cost through reflection so the fee rows are
                     // appended after it instead of replacing it. A null result becomes an empty
                     // list.
