@@ -417,8 +417,7 @@ namespace GatedLootUnidentified
                     // The button is only narrowed here: it stays disabled if the stock UI already
                     // disabled it, and it is disabled further when another selected biome has no
                     // configured cost (the prefix refuses those) or the fee cannot be paid.
-                    bool ok = __instance.MainButton.interactable && missing == null && CanAfford(fee);
-                    __instance.MainButton.interactable = ok;
+                    __instance.MainButton.interactable = __instance.MainButton.interactable && missing == null && CanAfford(fee);
                     Append(__instance, lockNote + $" Identify fee: {PerItemAmount(unlock)} {DisplayName(unlock.Item)} per item, or unlock {biomeName} permanently for {unlock.Amount} {DisplayName(unlock.Item)}."
                         + (missing != null ? " No unlock cost configured for " + missing + " gear." : ""));
                 }
