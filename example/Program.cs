@@ -80,13 +80,13 @@ namespace GatedLootUnidentified.Example
             World.Load();
             var inventory = InventoryManagement.Instance;
 
-            Console.WriteLine("\nJ2: a drop gated behind the Swamp boss");
+            Console.WriteLine("\nA drop gated behind the Swamp boss");
             var drop = new LootDrop { Item = "MaceIron" };
             Console.WriteLine($"  Boss alive: an Iron mace drop rolls {LootRoller.SelectDropType(drop, false, false)}");
             ZoneSystem.instance.SetGlobalKey(GatedItemTypeHelper.BossKey(Biome.Swamp));
             Console.WriteLine($"  Boss dead: the same drop rolls {LootRoller.SelectDropType(drop, false, false)}");
 
-            Console.WriteLine("\nJ3: identifying a Swamp item while its boss lives");
+            Console.WriteLine("\nIdentifying a Swamp item while its boss lives");
             World.Create();
             var selection = new List<Tuple<ItemDrop.ItemData, int>> { Tuple.Create(inventory.GiveItem("UnidentifiedSwamp", 1), 1) };
             var rolled = EnchantingUIController.LootRollSelectedItems(selection);
@@ -96,7 +96,7 @@ namespace GatedLootUnidentified.Example
             EnchantingUIController.LootRollSelectedItems(selection);
             Console.WriteLine($"  Inventory after:  {World.Inventory()}");
 
-            Console.WriteLine("\nJ4/J5: the identify panel with a Swamp item selected");
+            Console.WriteLine("\nThe identify panel with a Swamp item selected");
             var panel = World.Create();
             inventory.GiveItem("Coins", 50);
             var swampItem = new InventoryItemListElement { Item = inventory.GiveItem("UnidentifiedSwamp", 1) };
@@ -108,7 +108,7 @@ namespace GatedLootUnidentified.Example
             panel.AvailableItems.Select(swampItem, 1);
             Console.WriteLine($"  With 3 Iron: {World.Panel(panel)}");
 
-            Console.WriteLine("\nJ6: unlocking the Swamp tier for the world");
+            Console.WriteLine("\nUnlocking the Swamp tier for the world");
             panel = World.Create();
             inventory.GiveItem("Coins", 50);
             inventory.GiveItem("Iron", 40);
